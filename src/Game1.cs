@@ -257,7 +257,7 @@ namespace MegaTetris
             spriteBatch.DrawString(font, "Insctruction:",
                 new Vector2(650, 180), Color.Orange); // Instruction title
             spriteBatch.DrawString(font,
-@"Arrows left and up - move 
+@"Arrows left and right - move 
 horizontaly.
 Arrow up - turn figure.
 Arrow down - boost.
