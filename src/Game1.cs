@@ -46,6 +46,7 @@ namespace MegaTetris
         ulong scores;
         bool isPause;
         bool isFailed;
+        KeyboardState previousKeyboard;
 
         public Game1()
         {
@@ -116,7 +117,7 @@ namespace MegaTetris
             {
                 newGame();
             }
-            else if(keyboard.IsKeyDown(Keys.F5)) // ToggleFullScreen
+            else if(keyboard.IsKeyDown(Keys.F5) && previousKeyboard.IsKeyUp(Keys.F5)) // ToggleFullScreen, once a press
             {
                 config.IsFullScreen = !(config.IsFullScreen);
                 ToggleFullScreen();
@@ -125,6 +126,7 @@ namespace MegaTetris
             {
                 isPause = !isPause;
             }
+            previousKeyboard = keyboard;
 
             // While paused or after game over, the piece neither moves nor falls, but the keys
             // above still work.

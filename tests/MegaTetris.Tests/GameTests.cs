@@ -167,9 +167,11 @@ namespace MegaTetris.Tests
         public void F5TogglesFullScreenAndBack()
         {
             Step(16, Keys.F5);
+            Step(33, Keys.F5); // a press lasts frames: still held, no second toggle
             Assert.True(game.GraphicsDevice.PresentationParameters.IsFullScreen);
             Assert.Equal(1024, game.GraphicsDevice.PresentationParameters.BackBufferWidth);
-            Step(16, Keys.F5);
+            Step(50);
+            Step(66, Keys.F5);
             Assert.False(game.GraphicsDevice.PresentationParameters.IsFullScreen);
             Assert.Equal(627, game.GraphicsDevice.PresentationParameters.BackBufferWidth);
         }
