@@ -275,11 +275,7 @@ namespace MegaTetris
             // Number -1 is irrelevant because Part equality compares only Position.
             if(FalledParts.IndexOf(part) != -1)
                 return false;
-            var x = point.X <  10;
-            var y = point.Y <  20;
-            var X = point.X >= 0;
-            var Y = point.Y >= -2;
-            return x && X && Y && y;
+            return point.X >= 0 && point.X < 10 && point.Y >= -2 && point.Y < 20;
         }
 
         public void Turn()
