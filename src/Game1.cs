@@ -164,22 +164,22 @@ namespace MegaTetris
                 }
 
                 // Collect the lines to check, each line once.
-                List<int> experimenting = new List<int>();
+                List<int> linesToCheck = new List<int>();
                 foreach(Point pos in tetromino.Parts)
                 {
-                    if(experimenting.IndexOf(pos.Y) == -1)
+                    if(linesToCheck.IndexOf(pos.Y) == -1)
                     {
-                        experimenting.Add(pos.Y);
+                        linesToCheck.Add(pos.Y);
                     }
                 }
                 // Rows are checked top-down. Clearing a row shifts only rows above it, so the
                 // lower rows still to be checked keep their Y.
-                experimenting.Sort();
+                linesToCheck.Sort();
 
                 // Starts at 5 and triples per cleared row: one row gives 15, two give 45, three
                 // 135, four 405.
                 uint multiplicityOfRemovelines = 5;
-                foreach(int lineOfCheck in experimenting)
+                foreach(int lineOfCheck in linesToCheck)
                 { // Check full lines
                     List<Part> fullLine = new List<Part>(); // Collecting of full line to here
                     for(int i = 0; i < falledParts.Count; i++)
