@@ -294,8 +294,8 @@ Escape - exit",
                     // Centres the 256-pixel icon over the 640-wide field: (320,512)-(128,128)
                     // gives (192,384).
                     Point scrSize = new Point(640, (int)gameSize.Y);
-                    Point icrSize = new Point(256);
-                    spriteBatch.Draw(pause_ico, new Rectangle(scrSize/new Point(2, 2) - icrSize/new Point(2, 2), icrSize), Color.White);
+                    Point icoSize = new Point(256);
+                    spriteBatch.Draw(pause_ico, new Rectangle(scrSize/new Point(2, 2) - icoSize/new Point(2, 2), icoSize), Color.White);
                 }
 
             spriteBatch.End();
