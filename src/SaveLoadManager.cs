@@ -63,9 +63,8 @@ namespace MegaTetris
                 {
                     //Create a serializer to read the data.
                     XmlSerializer serializer = new XmlSerializer(typeof(Config));
-                    //Deserialize the data and store it to the Config object.
-                    Config data = (Config)serializer.Deserialize(reader);
-                    return data;
+                    //Deserialize the data into a Config object.
+                    return (Config)serializer.Deserialize(reader);
                 }
             }
             catch
